@@ -53,8 +53,8 @@ namespace FrontPanelService
                         if (sensor.SensorType == SensorType.Clock)
                         {
                             // Sensor.Index picks the panel slot. cpuFreq uses the int indexer, so
-                            // this goes through the two-register write.
-                            i3mPanel.cpuFreq[sensor.Index] = (byte)sensor.Value.Value;
+                            // the whole clock goes through the two-register write.
+                            i3mPanel.cpuFreq[sensor.Index] = (int)sensor.Value.Value;
                         }
 
                         else if (sensor.SensorType == SensorType.Temperature)
