@@ -19,6 +19,8 @@ namespace FrontPanelService
 
         private IContainer components;
 
+        private bool stopped;
+
         /// <summary>
         /// This matches the installed ServiceName, so settings are read from the installed
         /// service's key.
@@ -80,10 +82,18 @@ namespace FrontPanelService
         {
             try
             {
-                computer.Accept(reportVisitor);
-                // The timer is restarted only after a successful poll, so an exception ends
-                // polling.
-                timer.Start();
+                // OnStop takes the same lock, so no poll runs or restarts the timer after it.
+                lock (timer)
+                {
+                    if (stopped)
+                    {
+                        return;
+                    }
+                    computer.Accept(reportVisitor);
+                    // The timer is restarted only after a successful poll, so an exception ends
+                    // polling.
+                    timer.Start();
+                }
             }
             catch (Exception e)
             {
@@ -96,7 +106,11 @@ namespace FrontPanelService
         {
             Logger.Log("Service stop", EventLogEntryType.Information);
             // The timer is stopped before Close so no new poll starts on a closed computer.
-            timer.Stop();
+            lock (timer)
+            {
+                stopped = true;
+                timer.Stop();
+            }
             computer.Close();
         }
 

@@ -43,6 +43,12 @@ namespace FrontPanelService
 
         public void VisitSensor(ISensor sensor)
         {
+            // A sensor with no current reading has nothing to send.
+            if (sensor.Value == null)
+            {
+                return;
+            }
+
             // A sensor whose Index exceeds its component's slots throws
             // ArgumentOutOfRangeException and is skipped.
             try

@@ -1,6 +1,7 @@
 // Stands in for the hardware-monitoring library's Computer and the machine's sensors that it
 // reads. The sensors are the lines of sensors.txt in the working directory, one sensor a line:
-// "<HardwareType> <SensorType> <Index> <Value>", e.g. "CPU Clock 0 3600".
+// "<HardwareType> <SensorType> <Index> <Value>", e.g. "CPU Clock 0 3600". A line without a value is
+// a sensor that has no current reading.
 using System;
 using System.Globalization;
 using System.IO;
@@ -104,7 +105,7 @@ namespace OpenHardwareMonitor.Hardware
             visitor.VisitHardware(this);
         }
 
-        internal static (HardwareType HardwareType, SensorType SensorType, int Index, float Value)[] ReadSensorFile()
+        internal static (HardwareType HardwareType, SensorType SensorType, int Index, float? Value)[] ReadSensorFile()
         {
             return File.ReadAllLines("sensors.txt")
                 .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
@@ -113,7 +114,7 @@ namespace OpenHardwareMonitor.Hardware
                     (HardwareType)Enum.Parse(typeof(HardwareType), fields[0]),
                     (SensorType)Enum.Parse(typeof(SensorType), fields[1]),
                     int.Parse(fields[2], CultureInfo.InvariantCulture),
-                    float.Parse(fields[3], CultureInfo.InvariantCulture)))
+                    fields.Length > 3 ? float.Parse(fields[3], CultureInfo.InvariantCulture) : (float?)null))
                 .ToArray();
         }
     }
@@ -123,7 +124,7 @@ namespace OpenHardwareMonitor.Hardware
     /// </summary>
     class Sensor : ISensor
     {
-        public Sensor(IHardware hardware, SensorType sensorType, int index, float value)
+        public Sensor(IHardware hardware, SensorType sensorType, int index, float? value)
         {
             this.Hardware = hardware;
             this.SensorType = sensorType;

@@ -121,9 +121,10 @@ namespace FrontPanelService
         public void PollSendsRequestedReadingsEachCycle()
         {
             // No settings: PollCycle 1 and every kind enabled. All four request bits are set.
+            // The first sensor has no reading.
             SetRegisters((0x82, 0x0F));
             File.WriteAllText("sensors.txt",
-                "CPU Clock 0 3600\nCPU Temperature 0 45\nCPU Temperature 8 99\nGpuNvidia Temperature 0 61\nHDD Temperature 1 38\n");
+                "CPU Temperature 1\nCPU Clock 0 3600\nCPU Temperature 0 45\nCPU Temperature 8 99\nGpuNvidia Temperature 0 61\nHDD Temperature 1 38\n");
 
             service.CallOnStart();
             WaitFor(panel => panel[0x3A] == 0x02);
