@@ -60,7 +60,7 @@ namespace FrontPanelService
 
             // Status is cleared after the busy bit drops and before the next transfer. HST_D0 then
             // holds the byte read.
-            Ring0.WriteIoPort(i2cRegmap["HST_STS"], (byte)0xff);
+            Ring0.WriteIoPort(i2cRegmap["HST_STS"], 0xff);
             Ring0.WriteIoPort(i2cRegmap["AUX_STS"], 0x01);
             return Ring0.ReadIoPort(i2cRegmap["HST_D0"]);
 
@@ -77,7 +77,7 @@ namespace FrontPanelService
             Ring0.WriteIoPort(i2cRegmap["HST_CNT"], 0x48);
             while ((Ring0.ReadIoPort(i2cRegmap["HST_STS"]) & (1 << 0)) != 0) ;
 
-            Ring0.WriteIoPort(i2cRegmap["HST_STS"], (byte)0xff);
+            Ring0.WriteIoPort(i2cRegmap["HST_STS"], 0xff);
             Ring0.WriteIoPort(i2cRegmap["AUX_STS"], 0x01);
         }
 
