@@ -10,7 +10,7 @@ namespace FrontPanelService
     /// </summary>
     class Panel
     {
-        private IBus panel;
+        private IBus bus;
 
         public readonly HardwareComponent cpuTemp;
 
@@ -24,15 +24,15 @@ namespace FrontPanelService
 
         public Panel(IBus panelBusControl)
         {
-            panel = panelBusControl;
+            bus = panelBusControl;
             // The ranges are cpuTemp 0x20-0x27, gpuTemp 0x28, hddTemp 0x30-0x37, hddSize 0x60-0x6F
             // and cpuFreq 0x70-0x7F, with two registers per slot for cpuFreq and hddSize.
-            cpuTemp = new HardwareComponent(panel, 0x20, 0x08, 0x38, 0x2);
-            hddTemp = new HardwareComponent(panel, 0x30, 0x08, 0x3A, 0x0);
+            cpuTemp = new HardwareComponent(bus, 0x20, 0x08, 0x38, 0x2);
+            hddTemp = new HardwareComponent(bus, 0x30, 0x08, 0x3A, 0x0);
             // hddSize has no request bit, so its writes are never gated.
-            hddSize = new DualRegHardwareComponent(panel, 0x60, 0x08, null, 0x07);
-            cpuFreq = new DualRegHardwareComponent(panel, 0x70, 0x08, 0x1, 0x1F);
-            gpuTemp = new HardwareComponent(panel, 0x28, 0x01, 0x39, 0x3);
+            hddSize = new DualRegHardwareComponent(bus, 0x60, 0x08, null, 0x07);
+            cpuFreq = new DualRegHardwareComponent(bus, 0x70, 0x08, 0x1, 0x1F);
+            gpuTemp = new HardwareComponent(bus, 0x28, 0x01, 0x39, 0x3);
         }
 
         public string Sig
@@ -41,33 +41,33 @@ namespace FrontPanelService
             {
                 byte[] arr = new byte[]
                 {
-                    panel.Read(0x00),
-                    panel.Read(0x01),
-                    panel.Read(0x02),
-                    panel.Read(0x03)
+                    bus.Read(0x00),
+                    bus.Read(0x01),
+                    bus.Read(0x02),
+                    bus.Read(0x03)
                 };
                 // The signature is the four bytes at 0x00-0x03 decoded as UTF-8.
                 return Encoding.UTF8.GetString(arr);
             }
         }
 
-        public byte LayoutVer => panel.Read(0x4);
+        public byte LayoutVer => bus.Read(0x4);
 
 
         public void Reset()
         {
-            panel.Write(0x80, 0x1);
+            bus.Write(0x80, 0x1);
         }
 
         public void ResetToDFU()
         {
-            panel.Write(0x80, 0x2);
+            bus.Write(0x80, 0x2);
         }
 
         public bool IsPendingRequests()
         {
             // Bit 0 of 0x81 reports pending requests.
-            return ((panel.Read(0x81) & 0x01) == 0x01);
+            return ((bus.Read(0x81) & 0x01) == 0x01);
         }
 
         public class HardwareComponent
@@ -81,14 +81,14 @@ namespace FrontPanelService
             protected readonly byte dataRequestReg = 0x82;
 
             public HardwareComponent(
-                IBus panel,
+                IBus bus,
                 int baseAddress,
                 int multiplicity,
                 int dataSetReg,
                 int? dataRequestBit
                 )
             {
-                bus = panel;
+                this.bus = bus;
                 this.baseAddress = baseAddress;
                 this.multiplicity = multiplicity;
                 this.dataSetReg = dataSetReg;
@@ -150,13 +150,13 @@ namespace FrontPanelService
         {
             protected int dataRegMask;
 
-            public DualRegHardwareComponent(IBus panel,
+            public DualRegHardwareComponent(IBus bus,
                 int baseAddress,
                 int multiplicity,
                 int? dataRequestBit,
                 int dataRegMask
                 )
-                : base(panel, baseAddress, multiplicity, baseAddress, dataRequestBit)
+                : base(bus, baseAddress, multiplicity, baseAddress, dataRequestBit)
             {
                 this.dataRegMask = dataRegMask;
             }
